@@ -36,7 +36,7 @@ namespace StandInBrick
         public string RootFolder { get; }
 
         /// <summary>
-        /// Listens and serves each connection on its own, several at once.
+        /// Listens and serves each connection on a thread of its own, several at once.
         /// </summary>
         public void Start(IPAddress address, int port)
         {
@@ -47,7 +47,7 @@ namespace StandInBrick
                 while (true)
                 {
                     var client = await _listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => this.Serve(client));
+                    _ = Task.Factory.StartNew(() => this.Serve(client), TaskCreationOptions.LongRunning);
                 }
             });
         }
