@@ -316,11 +316,11 @@ namespace StandInBrick
             byte handle = 0;
             while (downloads.ContainsKey(handle))
                 handle++;
-            var download = new Download { File = File.Create(path), Remaining = size };
+            var file = File.Create(path);
             if (size == 0)
-                download.File.Dispose();
+                file.Dispose();
             else
-                downloads[handle] = download;
+                downloads[handle] = new Download { File = file, Remaining = size };
             return handle;
         }
 
