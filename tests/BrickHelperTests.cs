@@ -114,6 +114,27 @@ namespace BrickPeek.Tests
                 await SentCommands(helper, link));
         }
 
+        /// <summary>
+        /// C is the left wheel and B the right: the left wheel goes forward to spin right.
+        /// </summary>
+        [Fact]
+        public async Task RotatesRightAndLeftInPlace()
+        {
+            var link = new RecordingLink();
+            var helper = Connect(link);
+
+            helper.RotateRightAngle(50, 360);
+            helper.RotateLeftAngle(50, 360);
+
+            Assert.Equal(
+                new[]
+                {
+                    "80-00-00-AC-00-04-81-32-00-82-68-01-00-00", "80-00-00-AC-00-02-81-CE-00-82-68-01-00-00",
+                    "80-00-00-AC-00-04-81-CE-00-82-68-01-00-00", "80-00-00-AC-00-02-81-32-00-82-68-01-00-00",
+                },
+                await SentCommands(helper, link));
+        }
+
         [Fact]
         public async Task SetsTheLedByItsColourNameOnly()
         {
@@ -155,7 +176,7 @@ namespace BrickPeek.Tests
         private static BrickHelper Connect(ICommunication link = null)
         {
             var brick = new Brick(link ?? new NetworkCommunication(IPAddress.Loopback.ToString()));
-            brick.ConnectAsync();
+            brick.ConnectAsync().Wait();
             return new BrickHelper(brick);
         }
 

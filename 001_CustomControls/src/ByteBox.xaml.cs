@@ -79,7 +79,7 @@ namespace CustomControls
         private DisplayAttribute _attr = DisplayAttribute.None;
         private SolidColorBrush _currentSelectionColor = SystemColors.HighlightBrush;
         /// <summary>
-        /// -1 means no plain click has happened yet, so a shift-click before any plain click
+        /// -1 means no plain click has happened yet, or its cell is gone, so such a shift-click
         /// behaves like a plain click.
         /// </summary>
         private int _lastSelectedIndex = -1;
@@ -252,10 +252,14 @@ namespace CustomControls
                 this.pnlTextElements.Children.Add(elem);
             }
 
-            // Indexes beyond the new byte count would throw here, so selections must be cleared
-            // before a shorter array is assigned.
+            // Indexes beyond a shorter array keep their highlight for a later, longer one, and a
+            // shift-click range cannot start beyond it.
+            if (_lastSelectedIndex >= this._bytes.Length)
+                _lastSelectedIndex = -1;
             foreach (var i in _selections.Keys)
             {
+                if ((int)i >= this._bytes.Length)
+                    continue;
                 var border = (Border)pnlTextElements.Children[(int)i];
                 border.Background = (Brush)_selections[i];
             }
@@ -280,9 +284,7 @@ namespace CustomControls
                 }
                 else
                 {
-                    // This direction excludes the anchor cell itself, unlike the forward range,
-                    // which includes both ends.
-                    for (var i = currentIndex; i < _lastSelectedIndex; i++)
+                    for (var i = currentIndex; i <= _lastSelectedIndex; i++)
                     {
                         var border = (Border)pnlTextElements.Children[i];
                         border.Background = _currentSelectionColor;

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -33,10 +34,12 @@ namespace CustomControls
         /// </summary>
         private void RenderValue(double value)
         {
-            // MaxValue equal to MinValue gives a zero divisor, and values outside the range give
-            // negative star sizes, which GridLength rejects.
+            // GridLength rejects negative and non-finite star sizes, so a value outside the range
+            // fills the meter to its nearest end; with MaxValue equal to MinValue it is empty up to
+            // that value and full above it.
             var total = MaxValue - MinValue;
             var vls = ((value - MinValue) / total) * 100;
+            vls = double.IsNaN(vls) ? 0 : Math.Max(0, Math.Min(100, vls));
             var invertedVls = 100 - vls;
 
             rdTop.Height = new GridLength(invertedVls, GridUnitType.Star);

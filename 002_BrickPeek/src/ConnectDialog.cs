@@ -157,7 +157,7 @@ namespace BrickPeek
         /// Operates the connection
         /// </summary>
         /// <param name="connectionType">The type of connection</param>
-        private void Connect(Ev3ConnectionType connectionType)
+        private async void Connect(Ev3ConnectionType connectionType)
         {
             Brick brick = null;
             // Every path that closes the dialog puts the arrow cursor back.
@@ -191,7 +191,7 @@ namespace BrickPeek
 
                 try
                 {
-                    brick.ConnectAsync();
+                    await brick.ConnectAsync();
                 }
                 catch (System.IO.IOException)
                 {

@@ -738,9 +738,8 @@ namespace BrickPeek
             // The size field is hexadecimal. "00000400" parses to 1024 bytes.
             var sizeInBytes = Int32.Parse(fileSize, System.Globalization.NumberStyles.HexNumber);
             var sizeInKb = ((decimal)sizeInBytes) / 1024;
-            // Truncates and always adds one, so 0 bytes shows 1KB, 1023 bytes shows 1KB, and 1024
-            // bytes (exactly 1.0) shows 2KB.
-            var sizeInKbRounded = ((int)sizeInKb) + 1;
+            // Rounds up, so 0 bytes shows 0KB, 1 to 1024 bytes show 1KB, and 1025 bytes shows 2KB.
+            var sizeInKbRounded = (int)Math.Ceiling(sizeInKb);
 
             var t1 = new TextBlock() { Text = fileName, Foreground = System.Windows.Media.Brushes.Black };
             var t2 = new TextBlock() { Text = sizeInKbRounded.ToString() + "KB", Foreground = System.Windows.Media.Brushes.Black, HorizontalAlignment = HorizontalAlignment.Right };

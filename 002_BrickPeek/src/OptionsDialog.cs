@@ -52,8 +52,8 @@ namespace BrickPeek
         /// </summary>
         public int MaxRetries
         {
-            // int.Parse throws on empty or non-numeric text and on values outside the int range.
-            // The text is read only when this property is read, not when it is typed.
+            // int.Parse throws on empty or non-numeric text and on values outside the int range;
+            // OK does not close on such text while retries are allowed.
             get { return int.Parse(this.txtRetryCount.Text); }
             set { this.txtRetryCount.Text = value.ToString(); }
         }
@@ -67,6 +67,12 @@ namespace BrickPeek
         {
             // A true result tells the caller to read AllowRetries and MaxRetries. A false result
             // means they should be ignored.
+            if (this.AllowRetries && !int.TryParse(this.txtRetryCount.Text, out _))
+            {
+                this.txtRetryCount.Focus();
+                return;
+            }
+
             this.DialogResult = true;
             this.Close();
         }

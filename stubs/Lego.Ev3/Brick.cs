@@ -43,11 +43,20 @@ namespace Lego.Ev3.Core
         public SystemCommand SystemCommand { get; }
 
         /// <summary>
-        /// Opens the link before it returns, so a link that cannot connect throws from this call.
+        /// Opens the link before it returns; a link that cannot connect faults the task it returns,
+        /// as an async method does.
         /// </summary>
         public Task ConnectAsync()
         {
-            _comm.Connect();
+            try
+            {
+                _comm.Connect();
+            }
+            catch (System.Exception e)
+            {
+                return Task.FromException(e);
+            }
+
             return Task.CompletedTask;
         }
 

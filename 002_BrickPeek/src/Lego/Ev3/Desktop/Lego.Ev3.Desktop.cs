@@ -162,14 +162,14 @@ namespace Lego.Ev3.Desktop
         /// </summary>
         public void RotateRightAngle(int power, UInt32 deltaAngle)
         {
-            TurnLeftAngle(-power, deltaAngle);
-            TurnRightAngle(power, deltaAngle);
+            TurnLeftAngle(power, deltaAngle);
+            TurnRightAngle(-power, deltaAngle);
         }
 
         public void RotateLeftAngle(int power, UInt32 deltaAngle)
         {
-            TurnLeftAngle(power, deltaAngle);
-            TurnRightAngle(-power, deltaAngle);
+            TurnLeftAngle(-power, deltaAngle);
+            TurnRightAngle(power, deltaAngle);
         }
         #endregion
 
