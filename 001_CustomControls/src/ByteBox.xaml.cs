@@ -158,23 +158,22 @@ namespace CustomControls
 
             // True only for the first byte, which gets the wide left margin when clustering so
             // that the first group is indented like the others.
-            Boolean oddEven = true;
+            Boolean isFirstByte = true;
             Int32 currentCluster = 0;
 
             foreach (Byte b in this._bytes)
             {
-                var txt = new TextBlock { TextAlignment = TextAlignment.Right };
-                TextBlock tb = txt;
+                var tb = new TextBlock { TextAlignment = TextAlignment.Right };
 
                 Thickness thickness = new Thickness(1, 1, 0, 0);
 
-                if (oddEven)
+                if (isFirstByte)
                 {
                     // Width values below are fixed pixel sizes picked per format, e.g. 16 for two
                     // hex digits and 52 for eight binary digits.
                     if (_attr == DisplayAttribute.Clustering || _attr == DisplayAttribute.UnisizeClustered)
                         thickness = new Thickness(10d, 1d, 0d, 0d);
-                    oddEven = false;
+                    isFirstByte = false;
                 }
 
                 switch (_displayMode)
@@ -236,7 +235,7 @@ namespace CustomControls
                         throw new ArgumentOutOfRangeException();
                 }
 
-                var border = new Border
+                var elem = new Border
                 {
                     Height = 18,
                     Margin = thickness,
@@ -245,8 +244,6 @@ namespace CustomControls
                     Background = Brushes.Transparent,
                     Child = tb
                 };
-
-                Border elem = border;
                 elem.MouseDown += elem_MouseDown;
 
                 this.pnlTextElements.Children.Add(elem);
