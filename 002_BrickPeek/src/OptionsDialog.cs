@@ -36,9 +36,8 @@ namespace BrickPeek
         {
             get 
             {
-                var result = this.chkAllowRetries.IsChecked;
                 // An indeterminate (null) check state counts as false.
-                return result.GetValueOrDefault() && result.HasValue;
+                return this.chkAllowRetries.IsChecked == true;
             }
 
             set
