@@ -228,8 +228,6 @@ namespace BrickPeek
             if (node == null || node.ToolTip == null) //Selected node was changed... Thats fine, no refresh !
                 return;
 
-            var folder = ((string)node.ToolTip);
-
             // A non-null Tag holds the BrickFolderInfo cached by LazyLoadNode, so the listing is
             // redrawn without talking to the brick.
             if (node.Tag != null)
@@ -585,7 +583,6 @@ namespace BrickPeek
                 return;
 
             TreeViewItem tvi = (TreeViewItem)treeFolders.SelectedItem;
-            BrickFolderInfo bfi = (BrickFolderInfo)tvi.Tag;
             // The Tag must be cleared before the selection toggle, or the handler would redraw the
             // cached listing instead of asking the brick again.
             tvi.Tag = null;
@@ -658,7 +655,6 @@ namespace BrickPeek
 
         private ListViewItem CreateHeaderAsGrid()
         {
-            var itemWidth = this.lstFiles.ActualWidth - DefaultListviewMargin;
             var scrollWidth = this.scvFiles.ActualWidth - DefaultListviewMargin;
 
             var grid = new Grid();
@@ -711,7 +707,6 @@ namespace BrickPeek
             if (fileName.Contains("."))
                 extension = fileName.Substring(fileName.Length - 3);
 
-            var itemWidth = this.lstFiles.ActualWidth - DefaultListviewMargin;
             var scrollWidth = this.scvFiles.ActualWidth - DefaultListviewMargin;
 
             var grid = new Grid();
@@ -723,17 +718,17 @@ namespace BrickPeek
 
             var image = new Image() { Width = 16, Height = 16 };
             if (extension.ToLower() == "rsf")
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/Sound.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "Sound.png", UriKind.Relative));
             else if (extension.ToLower() == "rbf" || extension.ToLower() == "rpf")
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/Script.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "Script.png", UriKind.Relative));
             else if (extension.ToLower() == "rgf")
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/Image.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "Image.png", UriKind.Relative));
             else if (extension.ToLower() == "rcf")
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/Configuration.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "Configuration.png", UriKind.Relative));
             else if (extension.ToLower() == "rtf")
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/TextDocument.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "TextDocument.png", UriKind.Relative));
             else
-                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/Document.png", UriKind.Relative));
+                image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "Document.png", UriKind.Relative));
 
             // The size field is hexadecimal. "00000400" parses to 1024 bytes.
             var sizeInBytes = Int32.Parse(fileSize, System.Globalization.NumberStyles.HexNumber);
@@ -755,7 +750,6 @@ namespace BrickPeek
 
         private ListViewItem CreateFolderItemAsGrid(string fullPath, string folderName)
         {
-            var itemWidth = this.lstFiles.ActualWidth - DefaultListviewMargin;
             var scrollWidth = this.scvFiles.ActualWidth - DefaultListviewMargin;
 
             var grid = new Grid();
@@ -763,7 +757,7 @@ namespace BrickPeek
             grid.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(scrollWidth - 84) });
 
             var image = new Image() { Width = 16, Height = 16 };
-            image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("/BrickPeek;component/Images/FolderClosed.png", UriKind.Relative));
+            image.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(ImagePath + "FolderClosed.png", UriKind.Relative));
 
             var t1 = new TextBlock() { Text = folderName, Foreground = System.Windows.Media.Brushes.Black };
            
